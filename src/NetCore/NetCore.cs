@@ -248,6 +248,34 @@ namespace NetCore
         ee.Reset();
       }
     }
+
+    /// <summary>
+    /// Reaches member MemName of ClassType with BindType and BindAll, on ClassObj, or statically when
+    /// ClassObj is that Type itself. The staged arguments are drained as InitClass drains them, and a
+    /// non-zero Value is read as a native VARIANT and passed as one more, last argument.
+    /// </summary>
+    IntPtr InetCoreInt.CallMember(object ClassObj, object ClassType, IntPtr Value, string MemName, BindingFlags BindType)
+    {
+      Type ty = (Type)ClassType;
+      List<Object?> aArgs = new List<Object?>(Args.GetArgs());
+      Args.GetTypes();
+      if ( Value != IntPtr.Zero ) {
+        aArgs.Add(Marshal.GetObjectForNativeVariant(Value));
+      }
+      Object? target = ( ClassObj == ClassType ) ? null : ClassObj;
+      Object? obj = null;
+      try {
+        obj = ty.InvokeMember(MemName, BindType | BindAll, null, target, aArgs.ToArray());
+      } catch (TargetInvocationException InvocationEx) {
+        Exception? ie = InvocationEx.InnerException;
+        if (ie != null) {
+          throw ie;
+        } else {
+          throw;
+        }
+      }
+      return ObjectAsVariantPtr(obj);
+    }
     #endregion // InetInt Interface Methods
 
     /// <summary>
@@ -589,6 +617,17 @@ namespace NetCore
       IntPtr ptr = Marshal.AllocCoTaskMem(32);
       Marshal.GetNativeVariantForObject(o, ptr);
       return new VariantPtr(o, ptr);
+    }
+
+    /// <summary>
+    /// Frees the block that Create allocated and sets IntPtr to zero.
+    /// </summary>
+    public void Dispose()
+    {
+      if ( IntPtr != IntPtr.Zero ) {
+        Marshal.FreeCoTaskMem(IntPtr);
+        IntPtr = IntPtr.Zero;
+      }
     }
   }
 
