@@ -289,11 +289,12 @@ namespace NetCore
       try {
         Marshal.GetNativeVariantForObject(retObj, ret);
       } catch (Exception ex) {
-        // Only value types get the fallback; a failure for a reference type propagates to the
-        // caller.
+        // Only value types get the fallback; for a reference type the block is freed and the
+        // failure propagates to the caller.
         if ((retObj != null) && retObj.GetType().IsValueType) {
           SPCase = true;
         } else {
+          Marshal.FreeCoTaskMem(ret);
           throw ex;
         }
       }
