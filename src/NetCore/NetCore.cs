@@ -56,7 +56,7 @@ namespace NetCore
     /// </summary>
     internal static BindingFlags BindCreate = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy | BindingFlags.CreateInstance;
 
-    #region InetInt Interface Methods
+    #region InetCoreInt Interface Methods
 
     /// <summary>
     /// Resolves the assembly by name; once it is loaded, its types become visible to the scans in
@@ -276,7 +276,7 @@ namespace NetCore
       }
       return ObjectAsVariantPtr(obj);
     }
-    #endregion // InetInt Interface Methods
+    #endregion // InetCoreInt Interface Methods
 
     /// <summary>
     /// Writes retObj as a native VARIANT into a new 32-byte CoTaskMem block and returns it. The
