@@ -284,7 +284,7 @@ namespace NetCore
     /// </summary>
     internal IntPtr ObjectAsVariantPtr(Object? retObj)
     {
-      bool SPCase = false;
+      bool WrapAsUnknown = false;
       IntPtr ret = Marshal.AllocCoTaskMem(32);
       try {
         Marshal.GetNativeVariantForObject(retObj, ret);
@@ -292,7 +292,7 @@ namespace NetCore
         // Only value types get the fallback; for a reference type the block is freed and the
         // failure propagates to the caller.
         if ((retObj != null) && retObj.GetType().IsValueType) {
-          SPCase = true;
+          WrapAsUnknown = true;
         } else {
           Marshal.FreeCoTaskMem(ret);
           throw ex;
@@ -300,7 +300,7 @@ namespace NetCore
       }
       // For example, a user struct that standard marshaling cannot express is boxed and handed
       // over as VT_UNKNOWN (13), with its IUnknown at offset 8.
-      if (SPCase && retObj != null) {
+      if (WrapAsUnknown && retObj != null) {
         IntPtr iunk = Marshal.GetIUnknownForObject(retObj);
         ComVariant cmv;
         cmv.vt = (int)VarEnum.VT_UNKNOWN;
