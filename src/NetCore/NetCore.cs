@@ -303,7 +303,7 @@ namespace NetCore
       if (WrapAsUnknown && retObj != null) {
         IntPtr iunk = Marshal.GetIUnknownForObject(retObj);
         ComVariant cmv;
-        cmv.vt = (int)VarEnum.VT_UNKNOWN;
+        cmv.vt = (short)VarEnum.VT_UNKNOWN;
         cmv.reserve1 = 0; cmv.reserve2 = 0; cmv.reserve3 = 0;
         cmv.punkVal = iunk;
         // The hand-built variant overwrites the start of the buffer.
